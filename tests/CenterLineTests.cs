@@ -72,9 +72,15 @@ namespace RCAddInCenterLineCS.Tests
         [Fact]
         public void TwoCrossingLinesGiveTheBisectorOfTheirAcuteAngle()
         {
+            //二等分線が垂直な場合
+            LineShape line1 = Shapes.AddLine(P(0, 0), P(5, 8.660254));
+            LineShape line2 = Shapes.AddLine(P(20, 0), P(15, 8.660254));
+            Run(line1, P(2.5, 4.330127), line2, P(17.5, 4.330127), P(10, 0), P(10, 17));
+            AssertLastLine(10, 0, 10, 17);
+
             //方向の差が90度を超える場合
-            LineShape line1 = Shapes.AddLine(P(0, 0), P(3, 1));
-            LineShape line2 = Shapes.AddLine(P(6, 0), P(3, 1));
+            line1 = Shapes.AddLine(P(0, 0), P(3, 1));
+            line2 = Shapes.AddLine(P(6, 0), P(3, 1));
             Run(line1, P(1.5, 0.5), line2, P(4.5, 0.5), P(0, 5), P(6, -2));
             AssertLastLine(0, 1, 6, 1);
         }
@@ -104,10 +110,11 @@ namespace RCAddInCenterLineCS.Tests
         [Fact]
         public void TwoCirclesGiveThePerpendicularBisectorOfTheGapBetweenTheirEdges()
         {
-            CircleShape circle1 = Shapes.AddCircle(P(2, 0), 1);
-            CircleShape circle2 = Shapes.AddCircle(P(2, 10), 3);
-            Run(circle1, P(2, 1), circle2, P(2, 7), P(0, 0), P(6, 9));
-            AssertLastLine(0, 4, 6, 4);
+            //縁の点が水平に並ぶ場合
+            CircleShape circle1 = Shapes.AddCircle(P(0, 0), 1);
+            CircleShape circle2 = Shapes.AddCircle(P(10, 0), 3);
+            Run(circle1, P(1, 0), circle2, P(7, 0), P(5, -5), P(5, 5));
+            AssertLastLine(4, -5, 4, 5);
         }
 
         [Fact]

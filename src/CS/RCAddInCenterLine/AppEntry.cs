@@ -188,9 +188,7 @@ namespace RCAddInCenterLineCS
                 subPoint.Y = circle2.Radius * Math.Sin(angle + Math.PI) + circle2.Center.Y;
             }
             Point2d temp = Geometry.CreatePoint((point.X + subPoint.X) / 2, (point.Y + subPoint.Y) / 2);
-            double angle2 = -(subPoint.X - point.X) / (subPoint.Y - point.Y);
-            double offset = temp.Y - angle2 * temp.X;
-            Point2d p3 = Geometry.CreatePoint(0, offset);
+            Point2d p3 = Geometry.CreatePoint(temp.X - (subPoint.Y - point.Y), temp.Y + (subPoint.X - point.X));
             Point2d start = GetNearestPoint(p3, temp, pointStart);
             Point2d end = GetNearestPoint(p3, temp, pointEnd);
             
@@ -281,11 +279,8 @@ namespace RCAddInCenterLineCS
                     sp_angle = (angle2 - angle1) / 2 + angle1;
                 }
                 #endregion
-                double k = Math.Tan(sp_angle);
-                double offset = point.Y - k * point.X;
-
-                p5 = Geometry.CreatePoint(0, offset);
-                p6 = Geometry.CreatePoint(1, k + offset);
+                p5 = point;
+                p6 = Geometry.CreatePoint(point.X + Math.Cos(sp_angle), point.Y + Math.Sin(sp_angle));
             }
             LineShape newLine = drawing.Shapes.AddLine(p5, p6);
             return newLine;
