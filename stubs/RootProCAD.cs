@@ -162,12 +162,6 @@ namespace RootPro.RootProCAD.Command
 
     public class CommandParameterChangedEventArgs : EventArgs
     {
-        internal CommandParameterChangedEventArgs(int parameterID)
-        {
-            ParameterID = parameterID;
-        }
-
-        public int ParameterID { get; }
         public CommandState CommandState { get; set; }
     }
 
@@ -266,7 +260,7 @@ namespace RootPro.RootProCAD.Command
         private void Changed(ParameterItem item)
         {
             item.IsEmpty = false;
-            CommandParameterChangedEventArgs e = new CommandParameterChangedEventArgs(item.ID);
+            CommandParameterChangedEventArgs e = new CommandParameterChangedEventArgs();
             ParameterChanged?.Invoke(this, e);
             if (e.CommandState != CommandState.Finished) return;
             manager.RunningCommand = null;

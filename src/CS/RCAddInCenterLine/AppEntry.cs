@@ -76,10 +76,6 @@ namespace RCAddInCenterLineCS
             Document doc = ActiveDocument;
             //コマンドオブジェクトを取得
             Command command = (Command)sender;
-            //コマンド入力が変った識別子を取得
-            int id = e.ParameterID;
-            //コマンド入力変更したアイテムを取得
-            ParameterItem item = command.GetParameterItemByID(id);
 
             //1つ目図形の識別子を取得
             ShapeParameterItem shapeItem1 = (ShapeParameterItem)command.GetParameterItemByID(0);
@@ -121,17 +117,12 @@ namespace RCAddInCenterLineCS
 
                     //中心線を作成
                     doc.UndoManager.BeginUndoUnit();
-
-                    //ストップウォッチ開始
-                    Stopwatch sw = new Stopwatch();
-                    sw.Start();
                     CreateCenterLine(sp1, sp2, posStart, posEnd , d_posStart, d_posEnd);
 
                     //コマンドを終了
                     e.CommandState = CommandState.Finished;
                     command.ParameterChanged -= new CommandParameterChangedEventHandler(command_ParameterChanged);
                     command.ParameterChanged += new CommandParameterChangedEventHandler(command_ParameterChanged);
-                    sw.Stop();
                     doc.UndoManager.EndUndoUnit();
                 }
             }
