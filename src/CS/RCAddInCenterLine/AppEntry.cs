@@ -101,23 +101,23 @@ namespace RCAddInCenterLineCS
                     PointParameterItem posItemEnd = (PointParameterItem)command.GetParameterItemByID(3);
                     if (posItemEnd.IsEmpty) return;
                     Point2d posEnd = Geometry.CreatePoint(posItemEnd.Point.X, posItemEnd.Point.Y);
-                    Shape sp1 = shape1;
-                    Shape sp2 = shape2;
-                    Point2d d_posStart = Geometry.CreatePoint(pickPoint1.X, pickPoint1.Y);
-                    Point2d d_posEnd = Geometry.CreatePoint(pickPoint2.X, pickPoint2.Y);
+                    Shape sortedShape1 = shape1;
+                    Shape sortedShape2 = shape2;
+                    Point2d sortedPickPoint1 = Geometry.CreatePoint(pickPoint1.X, pickPoint1.Y);
+                    Point2d sortedPickPoint2 = Geometry.CreatePoint(pickPoint2.X, pickPoint2.Y);
                     if (shape2 is LineShape)
                     {
-                        sp1 = shape2;
-                        sp2 = shape1;
-                        d_posStart.X = pickPoint2.X;
-                        d_posStart.Y = pickPoint2.Y;
-                        d_posEnd.X = pickPoint1.X;
-                        d_posEnd.Y = pickPoint1.Y;
+                        sortedShape1 = shape2;
+                        sortedShape2 = shape1;
+                        sortedPickPoint1.X = pickPoint2.X;
+                        sortedPickPoint1.Y = pickPoint2.Y;
+                        sortedPickPoint2.X = pickPoint1.X;
+                        sortedPickPoint2.Y = pickPoint1.Y;
                     }
 
                     //中心線を作成
                     doc.UndoManager.BeginUndoUnit();
-                    CreateCenterLine(sp1, sp2, posStart, posEnd , d_posStart, d_posEnd);
+                    CreateCenterLine(sortedShape1, sortedShape2, posStart, posEnd , sortedPickPoint1, sortedPickPoint2);
 
                     //コマンドを終了
                     e.CommandState = CommandState.Finished;
@@ -196,11 +196,11 @@ namespace RCAddInCenterLineCS
             AP.X = P.X - A.X;
             AP.Y = P.Y - A.Y;
 
-            double VectorProduct = (AB.X * AP.X + AB.Y * AP.Y) / (AB.X * AB.X + AB.Y * AB.Y);
-            Point2d Dir = Geometry.CreatePoint(0, 0);
-            Dir.X = A.X + VectorProduct * AB.X;
-            Dir.Y = A.Y + VectorProduct * AB.Y;
-            return Dir;
+            double ratio = (AB.X * AP.X + AB.Y * AP.Y) / (AB.X * AB.X + AB.Y * AB.Y);
+            Point2d nearestPoint = Geometry.CreatePoint(0, 0);
+            nearestPoint.X = A.X + ratio * AB.X;
+            nearestPoint.Y = A.Y + ratio * AB.Y;
+            return nearestPoint;
         }
 
         //求めた起点座標と終点から、配分線分オブジェクトを作成する
@@ -249,7 +249,7 @@ namespace RCAddInCenterLineCS
                 #region 線分パラメータの角度を計算
                 double angle1 = GetAngle(p1, p2);
                 double angle2 = GetAngle(p3, p4);
-                double sp_angle = (angle2 - angle1) / 2 + angle1;
+                double centerAngle = (angle2 - angle1) / 2 + angle1;
                 if (Math.Abs(Math.Abs(angle2 - angle1) - Math.PI / 2) < 1.0e-7)
                 {
                     #region カーソルを取得
@@ -261,17 +261,17 @@ namespace RCAddInCenterLineCS
                     double uAngle1 = GetDirAngle(point, uP1);
                     double uAngle2 = GetDirAngle(point, uP2);
 
-                    sp_angle = (uAngle2 - uAngle1) / 2 + uAngle1;
+                    centerAngle = (uAngle2 - uAngle1) / 2 + uAngle1;
                     #endregion
                 }
                 else if (Math.Abs(angle2 - angle1) > Math.PI / 2)
                 {
                     angle1 = GetReverseAngle(angle1);
-                    sp_angle = (angle2 - angle1) / 2 + angle1;
+                    centerAngle = (angle2 - angle1) / 2 + angle1;
                 }
                 #endregion
                 p5 = point;
-                p6 = Geometry.CreatePoint(point.X + Math.Cos(sp_angle), point.Y + Math.Sin(sp_angle));
+                p6 = Geometry.CreatePoint(point.X + Math.Cos(centerAngle), point.Y + Math.Sin(centerAngle));
             }
             LineShape newLine = drawing.Shapes.AddLine(p5, p6);
             return newLine;
